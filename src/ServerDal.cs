@@ -1026,9 +1026,9 @@ namespace Scan.DataAccess
                     try
                     {
                         var serverPath = CombineWithin(curPath, ret[fileName]);
-                        // Check images are fetched with the file name lowercased, while
-                        // LoadErrorData uses the name as given.
-                        objKey = pathSub.Replace(bsePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName].ToLower();
+                        // Check images are fetched with the file name as given, as UploadOSS
+                        // stored them and LoadErrorData reads them.
+                        objKey = pathSub.Replace(bsePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName];
                         using (var content = client.GetObject(currentToken.Bucket, objKey).Content)
                         {
                             var br = new byte[1024];

@@ -54,7 +54,7 @@ namespace Scan.DataAccess
             strSql.Append(" WHERE id=@id;SELECT LAST_INSERT_ROWID();");
 
             ParameterCollection prams = new ParameterCollection();
-            prams.Add("@Id", currentToken.SubjectId);
+            prams.Add("@id", currentToken.SubjectId);
             prams.Add("@Name", model.Name);
             prams.Add("@Count",model.Count);
             prams.Add("@Size", model.Size);
