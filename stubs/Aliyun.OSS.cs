@@ -1,6 +1,7 @@
 // Stand-in for the Aliyun OSS SDK, which no registry here serves: only the members that ServerDal
 // calls. Each bucket is a folder below the temp folder, and each object a file at its key there.
 using System.IO;
+using System.Linq;
 
 namespace Aliyun.OSS
 {
@@ -23,11 +24,17 @@ namespace Aliyun.OSS
         }
 
         /// <summary>
-        /// Throws FileNotFoundException when the bucket holds no object at the key.
+        /// Throws when the bucket holds no object at the key.
         /// </summary>
         public OssObject GetObject(string bucketName, string key)
         {
-            return new OssObject { Content = File.OpenRead(ObjectFile("oss", bucketName, key)) };
+            var file = ObjectFile("oss", bucketName, key);
+            // Keys are case-sensitive, as the service's are, even where the file system is not.
+            if (!Directory.GetFiles(Path.GetDirectoryName(file)).Any(x => Path.GetFileName(x) == Path.GetFileName(file)))
+            {
+                throw new FileNotFoundException("No such object: " + key);
+            }
+            return new OssObject { Content = File.OpenRead(file) };
         }
     }
 
