@@ -38,9 +38,7 @@ namespace Scan.DataAccess.Tests
             while (!File.Exists(Path.Combine(root, "stubs", "exam_server.py")))
                 root = Path.GetDirectoryName(root);
             process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "exam_server.py") + "\" " + port) { UseShellExecute = false });
-            foreach (var folder in new[] { "Picture_Check", "Picture_Error" })
-                if (Directory.Exists(Path.Combine(Application.StartupPath, folder)))
-                    Directory.Delete(Path.Combine(Application.StartupPath, folder), true);
+            CleanUp();
             for (var i = 0; ; i++)
             {
                 try { using (new TcpClient("127.0.0.1", port)) break; }
@@ -52,6 +50,17 @@ namespace Scan.DataAccess.Tests
         {
             process.Kill();
             process.WaitForExit();
+            CleanUp();
+        }
+
+        /// <summary>
+        /// Removes the pictures that stations loaded beside the program, and this server's folder.
+        /// </summary>
+        private void CleanUp()
+        {
+            foreach (var folder in new[] { Path.Combine(Application.StartupPath, "Picture_Check"), Path.Combine(Application.StartupPath, "Picture_Error"), Dir })
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
         }
 
         /// <summary>

@@ -41,7 +41,10 @@ namespace Scan.Data
             return Execute(sql, null, cmd =>
             {
                 var table = new DataTable();
-                new SQLiteDataAdapter(cmd).Fill(table);
+                using (var adapter = new SQLiteDataAdapter(cmd))
+                {
+                    adapter.Fill(table);
+                }
                 return table;
             });
         }
