@@ -35,10 +35,7 @@ namespace Scan.DataAccess.Tests
         private static Token Sent(ExamServer exam)
         {
             var token = exam.Station();
-            var server = exam.Loaded(token);
-            ExamServer.EntryTable(token);
-            exam.Paper(token, "0001", "一中", 0, "A,BC,#", "p0.jpg", "p1.JPG");
-            exam.Paper(token, "0002", "一中", 0, "AB,C,D", "q0.jpg");
+            var server = exam.Scanned(token);
             exam.Paper(token, "0004", "二中", 0, "A,B,#", "r0.jpg");
             server.Fix();
             var entries = ExamServer.Db(token).ExecuteDataTable("SELECT * FROM T_7");

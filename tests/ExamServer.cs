@@ -103,6 +103,18 @@ namespace Scan.DataAccess.Tests
             return server;
         }
 
+        /// <summary>
+        /// A loaded station that scanned two papers of 一中, 0001 with two images and 0002 with one.
+        /// </summary>
+        public ServerDal Scanned(Token token)
+        {
+            var server = Loaded(token);
+            EntryTable(token);
+            Paper(token, "0001", "一中", 0, "A,BC,#", "p0.jpg", "p1.JPG");
+            Paper(token, "0002", "一中", 0, "AB,C,D", "q0.jpg");
+            return server;
+        }
+
         public static IExecuteable Db(Token token)
         {
             return DatabaseFactory.CreateInstance(token.ConnectionString, "System.Data.SQLite");

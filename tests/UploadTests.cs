@@ -11,15 +11,6 @@ namespace Scan.DataAccess.Tests
     /// </summary>
     public class UploadTests
     {
-        private static ServerDal Scanned(ExamServer exam, Token token)
-        {
-            var server = exam.Loaded(token);
-            ExamServer.EntryTable(token);
-            exam.Paper(token, "0001", "一中", 0, "A,BC,#", "p0.jpg", "p1.JPG");
-            exam.Paper(token, "0002", "一中", 0, "AB,C,D", "q0.jpg");
-            return server;
-        }
-
         private static System.Data.DataTable Entries(Token token, string where = "Flag>=0")
         {
             return ExamServer.Db(token).ExecuteDataTable("SELECT * FROM T_7 WHERE " + where);
@@ -31,7 +22,7 @@ namespace Scan.DataAccess.Tests
             using (var exam = new ExamServer())
             {
                 var token = exam.Station();
-                var server = Scanned(exam, token);
+                var server = exam.Scanned(token);
                 exam.Paper(token, "0009", "一中", -38, "A,B,C");
                 Assert.Equal(2, server.UploadToServerAuto(Entries(token), ExamServer.UploadPath, 3, 1));
                 Assert.Equal("已传", ExamServer.Row(token, "0001")["客观题"]);
@@ -47,7 +38,7 @@ namespace Scan.DataAccess.Tests
             {
                 var token = exam.Station(uploadModel: 1);
                 token.Bucket = "b" + Guid.NewGuid().ToString("N");
-                var server = Scanned(exam, token);
+                var server = exam.Scanned(token);
                 server.Fix();
                 Assert.Equal(1, server.UploadToServerAuto(Entries(token, "ExamCode='0001'"), "https://" + token.Bucket + ".oss.test/2026", 3, 1));
                 var row = ExamServer.Row(token, "0001");
@@ -69,7 +60,7 @@ namespace Scan.DataAccess.Tests
             using (var exam = new ExamServer())
             {
                 var token = exam.Station(uploadModel: 1);
-                var server = Scanned(exam, token);
+                var server = exam.Scanned(token);
                 server.Fix();
                 // With no objective or subjective questions nothing is sent, and the papers count as sent.
                 token.ServerUrl = "http://127.0.0.1:9/";
@@ -103,7 +94,7 @@ namespace Scan.DataAccess.Tests
             using (var exam = new ExamServer())
             {
                 var token = exam.Station();
-                var server = Scanned(exam, token);
+                var server = exam.Scanned(token);
                 // Paths as the station saves them on its own disk.
                 ExamServer.Db(token).ExecuteNonQuery("UPDATE T_7 SET SavePath='D:\\scan\\1213\\'||ExamCode||'.jpg'");
                 server.SaveClientData("\\\\exam\\backup");
