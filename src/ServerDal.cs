@@ -770,7 +770,7 @@ namespace Scan.DataAccess
             {
                 web.Encoding = Encoding.UTF8;
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(parameter);
-                var url = currentToken.ServerUrl + controller + "?json=" + json;
+                var url = currentToken.ServerUrl + controller + "?json=" + Uri.EscapeDataString(json);
                 if (!string.IsNullOrEmpty(type))
                     web.Headers.Add("Accept-Encoding", "gzip");
                 var data = web.DownloadData(url);
@@ -1032,13 +1032,14 @@ namespace Scan.DataAccess
                         using (var content = client.GetObject(currentToken.Bucket, objKey).Content)
                         {
                             var br = new byte[1024];
-                            var writer = File.Open(serverPath, FileMode.OpenOrCreate);
-                            var readSize = 0;
-                            while ((readSize = content.Read(br, 0, 1024)) != 0)
+                            using (var writer = File.Open(serverPath, FileMode.Create))
                             {
-                                writer.Write(br, 0, readSize);
+                                var readSize = 0;
+                                while ((readSize = content.Read(br, 0, 1024)) != 0)
+                                {
+                                    writer.Write(br, 0, readSize);
+                                }
                             }
-                            writer.Close();
                             fileNames.Add(serverPath);
                         }
                     }
@@ -1132,13 +1133,14 @@ namespace Scan.DataAccess
                         using (var content = client.GetObject(currentToken.Bucket, objKey).Content)
                         {
                             var br = new byte[1024];
-                            var writer = File.Open(serverPath, FileMode.OpenOrCreate);
-                            var readSize = 0;
-                            while ((readSize = content.Read(br, 0, 1024)) != 0)
+                            using (var writer = File.Open(serverPath, FileMode.Create))
                             {
-                                writer.Write(br, 0, readSize);
+                                var readSize = 0;
+                                while ((readSize = content.Read(br, 0, 1024)) != 0)
+                                {
+                                    writer.Write(br, 0, readSize);
+                                }
                             }
-                            writer.Close();
                             anti.Add(serverPath);
                         }
                     }

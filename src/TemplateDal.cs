@@ -49,9 +49,8 @@ namespace Scan.DataAccess
             strSql.Append("PaperSizeZoomRatio=@PaperSizeZoomRatio,");
             strSql.Append("Context=@Context,");
             strSql.Append("Image=@image");
-            // LAST_INSERT_ROWID reports the last insert on the connection, not this update, so the
-            // returned number is not the updated row's id.
-            strSql.Append(" WHERE id=@id;SELECT LAST_INSERT_ROWID();");
+            // changes() reports the rows this update wrote: 1 when the subject's row exists.
+            strSql.Append(" WHERE id=@id;SELECT changes();");
 
             ParameterCollection prams = new ParameterCollection();
             prams.Add("@id", currentToken.SubjectId);
@@ -317,20 +316,21 @@ namespace Scan.DataAccess
         }
 
         /// <summary>
-        /// Rewrites the template row for the given id from the first row of data, keeping every
-        /// column except id and Path.
+        /// Rewrites the template row for the given id from the first row of data, copying every
+        /// column except id and Path; the row's own Path is kept.
         /// </summary>
         public Int32 UpdateTemplate(Int32 id, DataTable data)
         {
             // The format takes values as {0} and column names as {1}; REPLACE deletes any row with
-            // this Id and inserts a new one.
+            // this Id and inserts a new one, so Path is read back from the old row.
             String sqlFormat = "REPLACE INTO Template({1}) VALUES ({0})";
             // The id column is removed from the caller's table, and the given id is used instead.
             data.Columns.Remove("id");
             DataRow row = data.Rows[0];
-            List<String> cols = new List<String> { "Id" };
-            List<String> values = new List<String> { id.ToString() };
+            List<String> cols = new List<String> { "Id", "Path" };
+            List<String> values = new List<String> { id.ToString(), "(SELECT Path FROM Template WHERE Id=@id)" };
             ParameterCollection prams = new ParameterCollection();
+            prams.Add("@id", id);
             int paramIndex = 0;
             foreach (DataColumn col in data.Columns)
             {

@@ -197,6 +197,10 @@ namespace Scan.DataAccess.Tests
                 Assert.Equal("物理", copy["Name"]);
                 Assert.Equal(templates.GetModel().Context, copy["Context"]);
                 Assert.Equal(DBNull.Value, copy["Path"]);
+                // Copying onto an existing row keeps that row's Path.
+                ExamServer.Db(token).ExecuteNonQuery("UPDATE Template SET Path='B.jpg' WHERE Id=8");
+                Assert.Equal(1, templates.UpdateTemplate(8, templates.GetTemplate(7)));
+                Assert.Equal("B.jpg", templates.GetTemplate(8).Rows[0]["Path"]);
             }
         }
     }
