@@ -11,8 +11,7 @@ using Xunit;
 namespace Scan.DataAccess.Tests
 {
     /// <summary>
-    /// Jobs 13 to 15: papers checked on the station, papers held on the server, and papers that
-    /// marking flagged.
+    /// Papers checked on the station, papers held on the server, and papers that marking flagged.
     /// </summary>
     public class CheckTests
     {

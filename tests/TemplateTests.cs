@@ -10,7 +10,7 @@ using Xunit;
 namespace Scan.DataAccess.Tests
 {
     /// <summary>
-    /// Jobs 1 to 8: the station's database, parameters, project, subject, students and template.
+    /// The station's database, parameters, project, subject, students and template.
     /// </summary>
     public class TemplateTests
     {

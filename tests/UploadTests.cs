@@ -7,7 +7,7 @@ using Xunit;
 namespace Scan.DataAccess.Tests
 {
     /// <summary>
-    /// Jobs 9 to 12: papers, answer images, the answer key and the station's data sent away.
+    /// Papers, answer images, the answer key and the station's data sent away.
     /// </summary>
     public class UploadTests
     {
