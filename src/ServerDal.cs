@@ -606,10 +606,10 @@ namespace Scan.DataAccess
         {
             // Every row of the entry table is sent, but image bytes are read only for rows whose
             // Flag is negative.
-            var anti = db.ExecuteDataTable(string.Format("SELECT * FROM {0} ", tableEnter));
+            var entries = db.ExecuteDataTable(string.Format("SELECT * FROM {0} ", tableEnter));
 
             var imgs = new Dictionary<string, byte[]>();
-            foreach (DataRow row in anti.Rows)
+            foreach (DataRow row in entries.Rows)
             {
                 var paths = row["savePath"].ToString().Split(';');
                 var savePaths = new List<string>();
@@ -637,7 +637,7 @@ namespace Scan.DataAccess
                 DataBaseName = currentToken.DataBaseName,
                 ProjectId = currentToken.ProjectId,
                 SubjectId = currentToken.SubjectId,
-                DataClient = anti,
+                DataClient = entries,
                 Pictures = imgs,
                 SchoolAdmin = currentToken.SchoolAdmin
             };
@@ -1015,7 +1015,7 @@ namespace Scan.DataAccess
                 var ret = GetFromServer<Dictionary<string, string>>("ImgOSS", parameter);
                 if (ret.Count == 0)
                     return false;
-                var bsePath = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
+                var basePath = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
                 // This replaces the shared static client used by GetOssClient with one built from
                 // the current token.
                 client = new OssClient(currentToken.Endpoint, currentToken.AccessKeyId,
@@ -1028,16 +1028,16 @@ namespace Scan.DataAccess
                         var serverPath = CombineWithin(curPath, ret[fileName]);
                         // Check images are fetched with the file name as given, as UploadOSS
                         // stored them and LoadErrorData reads them.
-                        objKey = pathSub.Replace(bsePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName];
+                        objKey = pathSub.Replace(basePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName];
                         using (var content = client.GetObject(currentToken.Bucket, objKey).Content)
                         {
-                            var br = new byte[1024];
+                            var buffer = new byte[1024];
                             using (var writer = File.Open(serverPath, FileMode.Create))
                             {
                                 var readSize = 0;
-                                while ((readSize = content.Read(br, 0, 1024)) != 0)
+                                while ((readSize = content.Read(buffer, 0, buffer.Length)) != 0)
                                 {
-                                    writer.Write(br, 0, readSize);
+                                    writer.Write(buffer, 0, readSize);
                                 }
                             }
                             fileNames.Add(serverPath);
@@ -1059,20 +1059,20 @@ namespace Scan.DataAccess
             row["Path"] = fname;
             row["SavePath"] = fname;
             //---------添加本地
-            var sql = "";
-            var v = "";
+            var values = "";
+            var cols = "";
             foreach (var col in columns)
             {
-                v = v + "," + col;
+                cols = cols + "," + col;
                 // CheckDate is always set to the local time of loading, ignoring the server value.
                 if (col == "CheckDate")
-                    sql += string.Format(",'{0:yyyy-MM-dd HH:mm:ss}'", DateTime.Now);
+                    values += string.Format(",'{0:yyyy-MM-dd HH:mm:ss}'", DateTime.Now);
                 else
-                    sql += string.Format(",'{0}'", row[col].ToString().Replace("'", "''"));
+                    values += string.Format(",'{0}'", row[col].ToString().Replace("'", "''"));
             }
             // Id is inserted as NULL so SQLite assigns a new key. Every other value is quoted text
             // with quotes doubled.
-            var sqlInsert = "INSERT INTO " + tableEnter + " (id" + v + ") VALUES (NULL" + sql + ");";
+            var sqlInsert = "INSERT INTO " + tableEnter + " (id" + cols + ") VALUES (NULL" + values + ");";
             return db.ExecuteNonQuery(sqlInsert) > 0;
         }
 
@@ -1108,40 +1108,40 @@ namespace Scan.DataAccess
             var curPath = CombineWithin(errorDir, examCode) + "\\";
             if (!Directory.Exists(curPath))
                 Directory.CreateDirectory(curPath);
-            var anti = new List<string>();
+            var fileNames = new List<string>();
 
             if (currentToken.UploadModel == 0)
             {
                 foreach (var keyValue in ret)
                 {
                     var picPath = CombineWithin(curPath, keyValue.Key);
-                    anti.Add(picPath);
+                    fileNames.Add(picPath);
                     ImageTool.Base64StringToFile(keyValue.Value, picPath);
                 }
             }
             else
             {
-                var bsePath = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
+                var basePath = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
                 client = new OssClient(currentToken.Endpoint, currentToken.AccessKeyId,
                     currentToken.AccessKeySecret); 
                 foreach (var fileName in ret.Keys)
                 {
-                    var objKey = pathSub.Replace(bsePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName];
+                    var objKey = pathSub.Replace(basePath, "") + "/" + parameter.ExamCode + "/" + ret[fileName];
                     try
                     {
                         var serverPath = CombineWithin(curPath, ret[fileName]);
                         using (var content = client.GetObject(currentToken.Bucket, objKey).Content)
                         {
-                            var br = new byte[1024];
+                            var buffer = new byte[1024];
                             using (var writer = File.Open(serverPath, FileMode.Create))
                             {
                                 var readSize = 0;
-                                while ((readSize = content.Read(br, 0, 1024)) != 0)
+                                while ((readSize = content.Read(buffer, 0, buffer.Length)) != 0)
                                 {
-                                    writer.Write(br, 0, readSize);
+                                    writer.Write(buffer, 0, readSize);
                                 }
                             }
-                            anti.Add(serverPath);
+                            fileNames.Add(serverPath);
                         }
                     }
                     catch (Exception ex)
@@ -1154,7 +1154,7 @@ namespace Scan.DataAccess
 
             
             var sb = new StringBuilder();
-            var sqlPaths = string.Join(";", anti.ToArray()).Replace("'", "''");
+            var sqlPaths = string.Join(";", fileNames.ToArray()).Replace("'", "''");
             // A missing local row is inserted and an existing one is updated. Both get Flag -100,
             // 阅卷异常 and the local time.
             if (localRows == 0)
@@ -1183,30 +1183,30 @@ namespace Scan.DataAccess
             // ".../EXAM/0.jpg".
             if (currentToken.UploadModel == 1)
             {
-                var segment = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
-                var ex = new FileInfo(localFileName).Extension;
-                var objectKey = string.Format("{0}/{1}/{2}", path.Replace(segment, ""), examCode, index + ex);
+                var basePath = currentToken.Endpoint.Replace("https://", "https://" + currentToken.Bucket + ".") + "/";
+                var extension = new FileInfo(localFileName).Extension;
+                var objectKey = string.Format("{0}/{1}/{2}", path.Replace(basePath, ""), examCode, index + extension);
                 try
                 {
                     GetOssClient().PutObject(currentToken.Bucket, objectKey, localFileName);
                     // Only the short name, such as "0.jpg", is returned, and that is what gets
                     // stored in OSSPath.
-                    return new Tuple<int, string>(1, index + ex);
+                    return new Tuple<int, string>(1, index + extension);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
                     // Failures come back as -1 with the exception text instead of throwing; the
                     // caller turns them into an exception.
-                    return new Tuple<int, string>(-1, ex1.ToString());
+                    return new Tuple<int, string>(-1, ex.ToString());
                 }
             }
             else if (currentToken.UploadModel == 2)
             {
                 Qiniu.Common.Config.AutoZone(currentToken.QiniuAccessKey, currentToken.QiniuBucket, false);
-                var ex = new FileInfo(localFileName).Extension;
+                var extension = new FileInfo(localFileName).Extension;
                 // For the Qiniu mode the configured domain is stripped from the path instead of
                 // the bucket host.
-                var objectKey = string.Format("{0}/{1}/{2}{3}", path.Replace(currentToken.QiniuDomain, ""), examCode, index, ex);
+                var objectKey = string.Format("{0}/{1}/{2}{3}", path.Replace(currentToken.QiniuDomain, ""), examCode, index, extension);
                 // Removing the domain can leave a leading '/', which is cut so the key starts with
                 // the directory.
                 if (objectKey.StartsWith("/"))
@@ -1227,7 +1227,7 @@ namespace Scan.DataAccess
                 // response text.
                 if (ret.Code == 200)
                 {
-                    return new Tuple<int, string>(1, index + ex);
+                    return new Tuple<int, string>(1, index + extension);
                 }
 
                 return new Tuple<int, string>(-1, string.Format("{0}:{1}", ret.Code, ret.Text));
@@ -1247,9 +1247,9 @@ namespace Scan.DataAccess
                 {
                     // Older entry tables gain OSSFlag, defaulting to 0, and OSSPath.
                     // SaveSubjectiveOSS writes both.
-                    var sqlProject = @"ALTER TABLE " + tableName + " ADD COLUMN OSSFlag INT DEFAULT(0);\r\n" +
+                    var sqlAddColumns = @"ALTER TABLE " + tableName + " ADD COLUMN OSSFlag INT DEFAULT(0);\r\n" +
                                      " ALTER TABLE " + tableName + " ADD COLUMN OSSPath VARCHAR;";
-                    db.ExecuteNonQuery(sqlProject);
+                    db.ExecuteNonQuery(sqlAddColumns);
                 }
             }
         }
