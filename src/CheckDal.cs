@@ -76,15 +76,13 @@ namespace Scan.DataAccess
             {
                 strSql.Append("SELECT * FROM " + tableName + " WHERE Flag>=0 AND IsChecked=0 AND (" + noneWhere + ") ORDER BY CheckDate");
             }
-            DataTable dt = db.ExecuteDataTable(strSql.ToString());
-            return dt;
+            return db.ExecuteDataTable(strSql.ToString());
         }
 
         public DataTable GetStudent(int subjectId, int id)
         {
             string tableName = string.Format("T_{0}", subjectId);
-            var dt = db.ExecuteDataTable("SELECT * FROM " + tableName + " WHERE Id='" + id + "'");
-            return dt;
+            return db.ExecuteDataTable("SELECT * FROM " + tableName + " WHERE Id='" + id + "'");
         }
         /// <summary>
         /// 保存学生

@@ -239,12 +239,6 @@ namespace Scan.DataAccess
                 para.Add("@objCnt", row["objCnt"]);
                 para.Add("@subCnt", row["subCnt"]);
 
-                var para1 = new ParameterCollection();
-                para1.Add("@Id", row["id"]);
-                para1.Add("@Name", row["subject"]);
-                // The last path segment after '\' gives the bare file name.
-                para1.Add("@Path", row["Path"].ToString().Split(new[] { '\\' }).Last());
-
                 db.ExecuteNonQuery(sql.ToString(), para);
             }
             return true;
@@ -586,7 +580,7 @@ namespace Scan.DataAccess
         {
             if (!db.TableExist(tableAnswer))
                 return 0;
-            var answers = db.ExecuteDataTable(("SELECT timu,key,ab FROM " + tableAnswer));
+            var answers = db.ExecuteDataTable("SELECT timu,key,ab FROM " + tableAnswer);
 
             var para = new
             {
@@ -685,8 +679,7 @@ namespace Scan.DataAccess
                 SubjectId = currentToken.SubjectId,
                 SchoolAdmin = currentToken.SchoolAdmin
             };
-            var dt = GetFromServer<DataTable>("ClientData", parameter);
-            return dt;
+            return GetFromServer<DataTable>("ClientData", parameter);
         }
 
 
