@@ -195,7 +195,8 @@ class Handler(BaseHTTPRequestHandler):
             return False, None
 
     def do_GET(self):
-        # The caller doesn't URL-encode the JSON, so '+' stays a plus sign.
+        # The caller escapes the JSON with Uri.EscapeDataString, which writes '+' as %2B, so
+        # unquote, not unquote_plus: a '+' left bare is kept as a plus sign.
         found, result = self.run(GET, lambda url: unquote(url.query.partition("json=")[2]))
         if found:
             body = "" if result is None else json.dumps(result, ensure_ascii=False)
