@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -18,10 +17,7 @@ namespace Scan.DataAccess.Tests
 
         public CapturingServer()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
+            Url = "http://127.0.0.1:" + ExamServer.FreePort() + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
             body = Task.Run(() =>

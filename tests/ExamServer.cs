@@ -30,10 +30,7 @@ namespace Scan.DataAccess.Tests
 
         public ExamServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            port = FreePort();
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "exam_server.py")))
                 root = Path.GetDirectoryName(root);
@@ -44,6 +41,18 @@ namespace Scan.DataAccess.Tests
                 try { using (new TcpClient("127.0.0.1", port)) break; }
                 catch (SocketException) when (i < 100) { Thread.Sleep(50); }
             }
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()
